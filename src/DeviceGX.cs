@@ -858,7 +858,7 @@ namespace MelviRix.Device.GX
             }
 
             //GXの1bmp文のサイズは49152(EtherHeader+C500ヘッダ+ヘッダ8byte+データ部)、1ValueのSIZEは4byte
-            int scanDataLength = (Marshal.SizeOf(typeof(UETime)) + (6 * (chNum - dstNum)) + (3 * dstNum));  //時間[bytes]+（ステータス[2bytes] + Valueサイズ）*optionでないチャンネル数
+            int scanDataLength = (Marshal.SizeOf(typeof(UTCTime)) + (6 * (chNum - dstNum)) + (3 * dstNum));  //時間[bytes]+（ステータス[2bytes] + Valueサイズ）*optionでないチャンネル数
             // C500ブロックのデータ部サイズ
             int GX_BLOCK_DATA_SIZE = 49152 / scanDataLength;
 
