@@ -362,7 +362,7 @@ namespace GXRecorderStub
         }
 
         /// <summary>EB, the 12-byte header (size = bytes after the size field), then the body.</summary>
-        private static byte[] Binary(byte[] body)
+        public static byte[] Binary(byte[] body)
         {
             byte[] reply = new byte[16 + body.Length];
             Encoding.ASCII.GetBytes("EB\r\n").CopyTo(reply, 0);
