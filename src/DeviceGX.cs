@@ -273,7 +273,7 @@ namespace MelviRix.Device.GX
                                     }
                                     // Reaching the newest record with nothing new is a success. A
                                     // configuration change, by contrast, leaves result false.
-                                    if (hasData == false)
+                                    if (hasData == false && configChanged == false)
                                     {
                                         result = true;
                                     }

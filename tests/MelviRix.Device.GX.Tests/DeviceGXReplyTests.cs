@@ -92,8 +92,8 @@ namespace MelviRix.Device.GX.Tests
 
         private static readonly int[] Normal = { 0, 0, 1 };
 
-        /// <summary>Configures the device, then reads the group from data number 1 with the given FIFO data reply.</summary>
-        private static bool Read(byte[] fifoData, out List<byte[]> datas, out ReadDataError error)
+        /// <summary>Configures the device (its FIFO holds data numbers 1 to 9), then reads the group from startNo with the given FIFO data reply.</summary>
+        private static bool Read(byte[] fifoData, out List<byte[]> datas, out ReadDataError error, long startNo = 1)
         {
             byte[] range = new byte[24];
             BinaryPrimitives.WriteInt64BigEndian(range.AsSpan(8), 1);
@@ -110,10 +110,18 @@ namespace MelviRix.Device.GX.Tests
             bool changed;
             Assert.True(device.UpdateConfig(out changed));
 
-            long startNo = 1;
             long endNo = -1;
             DateTime firstDataTime;
             return device.ReadMonitorData(0, ref startNo, ref endNo, out datas, out firstDataTime, out error);
+        }
+
+        [Fact]
+        public void ReadData_FailsWithAConfigChangeWhenTheStartLiesPastTheDeviceRange()
+        {
+            List<byte[]> datas;
+            ReadDataError error;
+            Assert.False(Read(null, out datas, out error, 20));
+            Assert.Equal(ReadDataError.CONFIG_CHANGED, error);
         }
 
         [Fact]
