@@ -22,6 +22,9 @@ namespace GXRecorderStub
             public List<int> Channels = new List<int>();
             public long NextNo = 1;
             public Queue<KeyValuePair<long, byte[]>> Fifo = new Queue<KeyValuePair<long, byte[]>>();
+
+            /// <summary>The 16-byte block header, then 12 bytes a channel.</summary>
+            public int BlockSize { get { return 16 + 12 * Channels.Count; } }
         }
 
         private class Settings
@@ -203,9 +206,9 @@ namespace GXRecorderStub
                 && start >= oldest && start <= newest + 1 && start > 0)
             {
                 List<byte[]> blocks = group.Fifo.Where(r => r.Key >= start && r.Key < start + max).Select(r => r.Value).ToList();
-                byte[] body = new byte[4 + blocks.Count * (16 + 12 * group.Channels.Count)];
+                byte[] body = new byte[4 + blocks.Count * group.BlockSize];
                 BinaryPrimitives.WriteUInt16BigEndian(body, (ushort)blocks.Count);
-                BinaryPrimitives.WriteUInt16BigEndian(body.AsSpan(2), (ushort)(16 + 12 * group.Channels.Count));
+                BinaryPrimitives.WriteUInt16BigEndian(body.AsSpan(2), (ushort)group.BlockSize);
                 int pos = 4;
                 foreach (byte[] block in blocks)
                 {
@@ -243,7 +246,7 @@ namespace GXRecorderStub
 
         private byte[] MakeBlock(Group group, long no, DateTime time, int mathCount)
         {
-            byte[] block = new byte[16 + 12 * group.Channels.Count];
+            byte[] block = new byte[group.BlockSize];
             block[0] = (byte)(time.Year - 2000);
             block[1] = (byte)time.Month;
             block[2] = (byte)time.Day;
