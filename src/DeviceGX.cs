@@ -921,17 +921,18 @@ namespace MelviRix.Device.GX
 
             while (result)
             {
-                string recvStr = "";
-                result = Receive(out recvStr);
+                int length = 0;
+                result = comm.Receive(recvBuffer, ref length);
                 if (result)
                 {
-                    response += recvStr;
+                    response += Encoding.UTF8.GetString(recvBuffer, 0, length);
                 }
 
-                // Accumulates received chunks until the text ends with the "EN" terminator, or
-                // until a receive fails.
-                if (response.EndsWith("EN"))
+                // Accumulates received chunks whole until the text ends with the "EN" line, whose
+                // CRLF is then stripped, or until a receive fails.
+                if (response.EndsWith("EN\r\n"))
                 {
+                    response = response.Substring(0, response.Length - 2);
                     break;
                 }
             }

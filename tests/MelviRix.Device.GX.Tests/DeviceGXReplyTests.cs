@@ -19,12 +19,14 @@ namespace MelviRix.Device.GX.Tests
     {
         private static readonly DateTime Start = new DateTime(2026, 12, 13, 10, 0, 0, 500);
 
-        /// <summary>Answers each command at once, in one chunk.</summary>
+        /// <summary>Answers each command at once, in chunks of at most ChunkSize bytes.</summary>
         private class ScriptedComm : IComm
         {
             private readonly Func<string, byte[]> answer;
             private byte[] pending = new byte[0];
             private int pos;
+
+            public int ChunkSize = int.MaxValue;
 
             public ScriptedComm(Func<string, byte[]> answer)
             {
@@ -45,7 +47,7 @@ namespace MelviRix.Device.GX.Tests
 
             public bool Receive(byte[] buffer, int offset, int size, ref int length)
             {
-                length = Math.Min(size, pending.Length - pos);
+                length = Math.Min(Math.Min(size, ChunkSize), pending.Length - pos);
                 Array.Copy(pending, pos, buffer, offset, length);
                 pos += length;
                 return length > 0;
@@ -92,8 +94,8 @@ namespace MelviRix.Device.GX.Tests
 
         private static readonly int[] Normal = { 0, 0, 1 };
 
-        /// <summary>Configures the device (its FIFO holds data numbers 1 to 9), then reads the group from startNo with the given FIFO data reply.</summary>
-        private static bool Read(byte[] fifoData, out List<byte[]> datas, out ReadDataError error, long startNo = 1)
+        /// <summary>Configures the device (its FIFO holds data numbers 1 to 9, monitor key 1), then reads the group from startNo with the given FIFO data reply, the monitor key monitorKey and replies in chunks of chunkSize bytes.</summary>
+        private static bool Read(byte[] fifoData, out List<byte[]> datas, out ReadDataError error, long startNo = 1, int monitorKey = 1, int chunkSize = int.MaxValue)
         {
             byte[] range = new byte[24];
             BinaryPrimitives.WriteInt64BigEndian(range.AsSpan(8), 1);
@@ -106,9 +108,12 @@ namespace MelviRix.Device.GX.Tests
                 { "FFifoCur,1,1", RecorderServer.Binary(range) },
             };
             DeviceGX device = new DeviceGX(new DevConnection());
-            device.SetupComm(new ScriptedComm(cmd => replies.ContainsKey(cmd) ? replies[cmd] : fifoData));
+            ScriptedComm comm = new ScriptedComm(cmd => replies.ContainsKey(cmd) ? replies[cmd] : fifoData);
+            device.SetupComm(comm);
             bool changed;
             Assert.True(device.UpdateConfig(out changed));
+            replies["FStatEx,0"] = Ascii("REC,0", "MATH,0", "KEY,0:0:" + monitorKey + ":1");
+            comm.ChunkSize = chunkSize;
 
             long endNo = -1;
             DateTime firstDataTime;
@@ -121,6 +126,15 @@ namespace MelviRix.Device.GX.Tests
             List<byte[]> datas;
             ReadDataError error;
             Assert.False(Read(null, out datas, out error, 20));
+            Assert.Equal(ReadDataError.CONFIG_CHANGED, error);
+        }
+
+        [Fact]
+        public void ReadData_FailsWithAConfigChangeWhenTheStatusReplyWithTheNewKeyArrivesInChunks()
+        {
+            List<byte[]> datas;
+            ReadDataError error;
+            Assert.False(Read(FifoData(1, 52, Block(Start, Normal, Normal, Normal)), out datas, out error, 1, 2, 6));
             Assert.Equal(ReadDataError.CONFIG_CHANGED, error);
         }
 
