@@ -774,7 +774,7 @@ namespace MelviRix.Device.GX
                             // big-endian value is kept, so each such channel produces 3 output
                             // bytes instead of 6.
                             scanData[dstDataPos] = buf[srcDataPos + SIZE_ChValue - 1];
-                            srcDataPos += 4;
+                            srcDataPos += SIZE_ChValue;
                             ++dstDataPos;
                         }
                         else
@@ -785,8 +785,8 @@ namespace MelviRix.Device.GX
                             {
                                 scanData[dstDataPos + SIZE_ChValue - 1 - j] = buf[srcDataPos + j];
                             }
-                            srcDataPos += 4;
-                            dstDataPos += 4;
+                            srcDataPos += SIZE_ChValue;
+                            dstDataPos += SIZE_ChValue;
                         }
                     }
                     // With zero channels nothing is written, oneScanData stays null, and the
