@@ -644,7 +644,7 @@ namespace MelviRix.Device.GX
                     // the received length before any block is walked, so that reads stay inside
                     // the buffer.
                     if (dataHeader.dataBlockSize < Marshal.SizeOf(typeof(DataBlockHeader))
-                        || (long)nextPos + (long)dataHeader.dataBlockNum * dataHeader.dataBlockSize > length
+                        || nextPos + (long)dataHeader.dataBlockNum * dataHeader.dataBlockSize > length
                         || length > buf.Length)
                     {
                         errorCode = ReadDataError.FAIL_PARSE_DATA;
