@@ -848,19 +848,19 @@ namespace MelviRix.Device.GX
         {
             int chNum = deviceSetting.MonitorGroups[monitorGroupIndex].Channels.Count;
 
-            int dstNum = 0; //賛藍チャンネル数
+            int digitalChNum = 0;
             for (int cnt = 0; cnt < chNum; ++cnt)
             {
                 if (IsDigitalChannel(monitorGroupIndex, cnt))
                 {
-                    ++dstNum;
+                    ++digitalChNum;
                 }
             }
 
             //GXの1bmp文のサイズは49152(EtherHeader+C500ヘッダ+ヘッダ8byte+データ部)、1ValueのSIZEは4byte
-            int scanDataLength = (Marshal.SizeOf(typeof(UTCTime)) + (6 * (chNum - dstNum)) + (3 * dstNum));  //時間[bytes]+（ステータス[2bytes] + Valueサイズ）*optionでないチャンネル数
-            // C500ブロックのデータ部サイズ
-            int GX_BLOCK_DATA_SIZE = 49152 / scanDataLength;
+            int scanDataLength = (Marshal.SizeOf(typeof(UTCTime)) + (6 * (chNum - digitalChNum)) + (3 * digitalChNum));  //時間[bytes]+（ステータス[2bytes] + Valueサイズ）*optionでないチャンネル数
+            // Scans that fit in the C500 block's data part
+            int maxScanNum = 49152 / scanDataLength;
 
             // 1ブロックのデータサイズ、サイズはDataBlockHeaderを含む
             int block_data_size = Marshal.SizeOf(typeof(DataBlockHeader)) + (SIZE_ChData * chNum);
@@ -868,9 +868,9 @@ namespace MelviRix.Device.GX
             int maxDataBlockNum = (49152 - Marshal.SizeOf(typeof(BinaryHeader)) - Marshal.SizeOf(typeof(DataPacketHeader)) - 2) / block_data_size;
 
             // 最大のブロック数  2.0
-            int tmp = GX_BLOCK_DATA_SIZE > maxDataBlockNum ? maxDataBlockNum : GX_BLOCK_DATA_SIZE;
+            int maxBlockNum = maxScanNum > maxDataBlockNum ? maxDataBlockNum : maxScanNum;
 
-            return tmp > NUM_GXMaxBlock ? NUM_GXMaxBlock : tmp;
+            return maxBlockNum > NUM_GXMaxBlock ? NUM_GXMaxBlock : maxBlockNum;
         }
         private bool IsDigitalChannel(int monitorGroupIndex, int chIndex)
         {
